@@ -12,6 +12,8 @@ using Il2CppSLZ.Marrow.AI;
 using MelonLoader;
 using UnityEngine;
 
+[assembly: MelonInfo(typeof(PorterJoueurs.Main), "PorterJoueurs", "1.0.0", "PorterJoueurs")]
+
 namespace PorterJoueurs
 {
     public class Main : MelonMod
