@@ -391,8 +391,7 @@ namespace PorterJoueurs
                 case ActRefuse:
                     if (_carrying != null && _carrying == sender)
                     {
-                        _carrying = null;
-                        _carryConfirmed = false;
+                        StopCarrying(false);
                         Notify(LabelCarry, NameOf(sender) + " ne peut pas être porté pour l'instant.", NotificationType.Warning);
                     }
                     break;
@@ -472,7 +471,8 @@ namespace PorterJoueurs
         {
             var rig = GetRig(_carriedBy.Value);
             var me = BoneLib.Player.PhysicsRig;
-            if (rig == null || me == null) { StopCarried(true); return; }
+            // A vanished carrier rig ends the carry locally, without a message.
+            if (rig == null || me == null) { StopCarried(rig != null); return; }
 
             var pCarrierT = rig.physicsRig != null ? rig.physicsRig.torso : null;
             if (pCarrierT == null || pCarrierT.rbPelvis == null) return;
