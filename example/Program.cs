@@ -60,7 +60,7 @@ while ((line = Console.ReadLine()) != null && line.Trim() != "quit")
             Where(myName, rig);
             foreach (var p in players[1..])
                 if (NetworkPlayerManager.TryGetPlayer(p.id, out var other) && other.HasRig) Where(p.name, other.RigRefs.RigManager);
-            if (npc != null) Console.WriteLine($"NPC: {npc.GetComponentsInChildren<Rigidbody>(true)[0].position}");
+            Console.WriteLine($"NPC: {npc.GetComponentsInChildren<Rigidbody>(true)[0].position}");
             break;
         case "die":
             Hooking.RaisePlayerDeath(rig);

@@ -62,7 +62,7 @@ namespace MelonLoader
         /// Loads a mod from its assembly file through its MelonInfo attribute, then initialises it.
         /// Each load gets a fresh copy of the mod, as each start of the game does.
         /// </summary>
-        public static MelonMod Load(string path)
+        public static void Load(string path)
         {
             var assembly = new AssemblyLoadContext(path).LoadFromAssemblyPath(Path.GetFullPath(path));
             var info = assembly.GetCustomAttribute<MelonInfoAttribute>();
@@ -71,7 +71,6 @@ namespace MelonLoader
             Mods.Add(mod);
             mod.OnInitializeMelon();
             mod.OnLateInitializeMelon();
-            return mod;
         }
 
         /// <summary>One frame of the game, dt seconds long.</summary>

@@ -107,10 +107,8 @@ namespace UnityEngine
         public static T[] FindObjectsOfType<T>() where T : Component
             => GameObject.scene.Where(g => g.activeInHierarchy).SelectMany(g => g.components.OfType<T>()).ToArray();
 
-        public static void Destroy(Object o)
+        public static void Destroy(GameObject go)
         {
-            if (o is Component c) { c.destroyed = true; c.gameObject.components.Remove(c); return; }
-            var go = (GameObject)o;
             foreach (var child in go.transform.children.ToArray()) Destroy(child.gameObject);
             foreach (var comp in go.components) comp.destroyed = true;
             go.transform.parent?.children.Remove(go.transform);
@@ -136,7 +134,6 @@ namespace UnityEngine
         }
 
         public bool activeInHierarchy => activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
-        public void SetActive(bool active) => activeSelf = active;
 
         public T AddComponent<T>() where T : Component, new()
         {
