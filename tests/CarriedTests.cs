@@ -6,7 +6,7 @@ using Xunit;
 
 namespace PorterJoueurs.Tests;
 
-// Jobs 4 and 5 on the carried player's side, with the rules of following, turning and ending.
+// The carried player's side, with the rules of following, turning and ending.
 public class CarriedTests : Session
 {
     private static readonly Vector3 AlicePelvis = new Vector3(1f, 0.9f, 0f);

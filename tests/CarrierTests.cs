@@ -4,7 +4,7 @@ using Xunit;
 
 namespace PorterJoueurs.Tests;
 
-// Jobs 2, 3, 5 and 7 on the carrier's side, with the rules of the quick menu and the handshake.
+// The carrier's side, with the rules of the quick menu, the handshake and collisions.
 public class CarrierTests : Session
 {
     private readonly Peer Carl;

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace PorterJoueurs.Tests;
 
-// Job 1: loading.
+// Loading the mod and registering its message.
 public class LoadingTests : Session
 {
     [Fact]

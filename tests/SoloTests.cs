@@ -5,7 +5,7 @@ using Xunit;
 
 namespace PorterJoueurs.Tests;
 
-// Job 6: carrying an NPC alone, and how its pelvis is found.
+// Carrying an NPC alone, and how its pelvis is found.
 public class SoloTests : Session
 {
     private static readonly Vector3 NpcFeet = new Vector3(2f, 0f, 1.5f);
